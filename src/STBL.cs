@@ -409,8 +409,8 @@ namespace StBlLib
                 return STBLret;
             }
 
-            ROPEnabled = RQ.target.ROPD;
-            ROPDisabled = RQ.target.ROPE;
+            ROPEnabled = RQ.target.ROPE;
+            ROPDisabled = RQ.target.ROPD;
             // Version comes from Target, which Send_RQ refreshes only when the closing ACK was
             // received.
             Version = Target.Version;
@@ -1203,8 +1203,7 @@ namespace StBlLib
                     {
                         return ERR.READ_FAIL;
                     }
-                    // The bytes arrive in the order version, ROPE, ROPD. STBL_GET_VER_ROPS then
-                    // hands them out swapped: ROPD as ROPEnabled and ROPE as ROPDisabled.
+                    // The bytes arrive in the order version, ROPE, ROPD.
                     pRQ.target.ROPE = readCmd[0];
 
                     if (Cur_COM.receiveData(1, readCmd) != 1)
