@@ -48,10 +48,17 @@ namespace crs232
         public void setparams(int baudrate, Parity parity, int databits, StopBits stopbits, Handshake protocol)
         {
             port.BaudRate = baudrate;
-            port.Parity = parity;
             port.DataBits = databits;
             port.StopBits = stopbits;
             port.Handshake = protocol;
+            try
+            {
+                port.Parity = parity;
+            }
+            catch (ArgumentException)
+            {
+                // A line with no parity bits, such as a pseudo-terminal, refuses parity and keeps none
+            }
         }
 
         public void setreadtout(int ms)
