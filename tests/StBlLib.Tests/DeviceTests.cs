@@ -37,7 +37,7 @@ namespace StBlLib.Tests
         [Fact]
         public void GetListsTheTargetsCommands()
         {
-            line.Connect(new byte[] { 0x00, 0x01, 0x02, 0x31 });
+            line.Start(new byte[] { 0x00, 0x01, 0x02, 0x31 });
             var commands = new Commands();
             byte[] version = new byte[1];
             Assert.Equal(0, bl.STBL_GET(version, ref commands));
@@ -117,7 +117,8 @@ namespace StBlLib.Tests
         {
             line.Connect();
             const int pages = 25, size = pages * BootloaderTarget.PageSize;
-            Assert.Equal(0, bl.STBL_DNLOAD(Flash, Pattern(size), size, false));
+            byte[] image = Pattern(size);
+            Assert.Equal(0, bl.STBL_DNLOAD(Flash, image, size, false));
             byte[] sectors = Enumerable.Range(1, 23).SelectMany(p => new[] { (byte)p, (byte)(p >> 8) }).ToArray();
 
             Assert.Equal(0, bl.STBL_ERASE(23, sectors));
@@ -125,7 +126,7 @@ namespace StBlLib.Tests
             for (int p = 0; p < pages; p++)
             {
                 var page = read.Skip(p * BootloaderTarget.PageSize).Take(BootloaderTarget.PageSize);
-                var expected = p >= 1 && p < 24 ? Enumerable.Repeat((byte)0xFF, BootloaderTarget.PageSize) : Pattern(size).Skip(p * BootloaderTarget.PageSize).Take(BootloaderTarget.PageSize);
+                var expected = p >= 1 && p < 24 ? Enumerable.Repeat((byte)0xFF, BootloaderTarget.PageSize) : image.Skip(p * BootloaderTarget.PageSize).Take(BootloaderTarget.PageSize);
                 Assert.Equal(expected, page);
             }
         }

@@ -48,16 +48,23 @@ namespace StBlLib.Tests
         }
 
         /// <summary>
-        /// Runs the bootloader stand-in on the far end, then STBL_INIT_BL and STBL_GET
+        /// Runs the bootloader stand-in on the far end, then STBL_INIT_BL
         /// </summary>
-        public Commands Connect(byte[] opcodes = null, bool writeProtected = false)
+        public void Start(byte[] opcodes = null, bool writeProtected = false)
         {
             target = new BootloaderTarget(Far, opcodes, writeProtected: writeProtected);
             Task.Run(target.Run);
-            var commands = new Commands();
             Assert.Equal(0, Bl.STBL_INIT_BL());
+        }
+
+        /// <summary>
+        /// Start, then STBL_GET, which every memory command needs first
+        /// </summary>
+        public void Connect(byte[] opcodes = null, bool writeProtected = false)
+        {
+            Start(opcodes, writeProtected);
+            var commands = new Commands();
             Assert.Equal(0, Bl.STBL_GET(new byte[1], ref commands));
-            return commands;
         }
 
         public void Dispose()
