@@ -236,8 +236,8 @@ namespace StBlLib
             
 
             // Odd sizes are rounded up by one, so 255 bytes are read as 256. The size check comes
-            // after the rounding, and pData must hold the rounded size because Array.Copy copies
-            // that many bytes.
+            // after the rounding, and only the requested bytes are copied into pData.
+            UInt16 RequestedSize = Size;
             if ((Size % 2) != 0)
             {
                 Size = (UInt16)(Size + 1);
@@ -257,8 +257,7 @@ namespace StBlLib
                 return STBLret;
             }
 
-            // This copies the padded size, not the size requested.
-            Array.Copy(RQ.data, pData, Size);
+            Array.Copy(RQ.data, pData, RequestedSize);
 
             return ERR.SUCCESS; 
         }
@@ -563,8 +562,9 @@ namespace StBlLib
             RQ.cmd = CMD.WRITE_CMD;
             RQ.address = address;
 
-            // An odd size rounds up to the next even one, and pData must hold that many bytes. The
-            // buffer is filled with 0xFF first, so any unused tail stays as erased-flash bytes.
+            // An odd size rounds up to the next even one. Only the requested bytes are copied from
+            // pData into a buffer filled with 0xFF first, so the padding byte is an erased-flash byte.
+            UInt16 RequestedSize = size;
             if ((size % 2) != 0)
             {
                 size = (UInt16)(size + 1);
@@ -576,7 +576,7 @@ namespace StBlLib
             RQ.length = size;
 
             for (int i = 0; i < MAX_DATA_SIZE; i++) RQ.data[i] = 0xFF;
-            Array.Copy(pData, RQ.data, size);
+            Array.Copy(pData, RQ.data, RequestedSize);
 
             Byte STBLret = Send_RQ(ref RQ);
 
@@ -608,6 +608,7 @@ namespace StBlLib
             RQ.cmd = CMD.WRITE_FAST_CMD;
             RQ.address = address;
 
+            UInt16 RequestedSize = size;
             if ((size % 2) != 0)
             {
                 size = (UInt16)(size + 1);
@@ -618,7 +619,7 @@ namespace StBlLib
 
             RQ.length = size;
             for (int i = 0; i < MAX_DATA_SIZE; i++) RQ.data[i] = 0xFF;
-            Array.Copy(pData, RQ.data, size);
+            Array.Copy(pData, RQ.data, RequestedSize);
 
             Byte STBLret = Send_RQ(ref RQ);
 

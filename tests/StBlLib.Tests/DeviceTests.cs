@@ -80,6 +80,11 @@ namespace StBlLib.Tests
             byte[] read = new byte[200];
             Assert.Equal(0, bl.STBL_READ(Flash + 0x100, 200, read));
             Assert.Equal(data, read);
+
+            byte[] odd = { 0x11, 0x22, 0x33 }, oddRead = new byte[3];
+            Assert.Equal(0, fast ? bl.STBL_WRITE_FAST(Flash, 3, odd) : bl.STBL_WRITE(Flash, 3, odd));
+            Assert.Equal(0, bl.STBL_READ(Flash, 3, oddRead));
+            Assert.Equal(odd, oddRead);
         }
 
         [Fact]
