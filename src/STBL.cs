@@ -135,7 +135,7 @@ namespace StBlLib
             //Can't initialise connection with the bootloader
             public const byte CANT_INIT_BL = (SYS_MEM_ERROR_OFFSET + 1);
             //Unrecognized device
-            public const byte UNREOGNIZED_DEVICE = (SYS_MEM_ERROR_OFFSET + 2);
+            public const byte UNRECOGNIZED_DEVICE = (SYS_MEM_ERROR_OFFSET + 2);
             //Requested command is not allowed by the target bootloader
             public const byte CMD_NOT_ALLOWED = (SYS_MEM_ERROR_OFFSET + 3);
             //Requested command's execution failed
@@ -327,7 +327,7 @@ namespace StBlLib
                     {
                         ACK_VALUE = ACKS.UNDEFINED;
                         ACK = checkStatus[0];
-                        return ERR.UNREOGNIZED_DEVICE;
+                        return ERR.UNRECOGNIZED_DEVICE;
                     }
             }
 
@@ -698,8 +698,8 @@ namespace StBlLib
                 // The tail is padded up to a multiple of four. 232 becomes 236, and a tail that is
                 // already a multiple of four still gains 4, so 8 becomes 12.
                 UInt32 dataRemainMod4 = DataRemain % 4;
-                UInt32 addapt = 4 - dataRemainMod4;
-                DataWrite = DataWrite + addapt;
+                UInt32 padding = 4 - dataRemainMod4;
+                DataWrite = DataWrite + padding;
 
                 // The current flash contents are read first so the padding bytes past the tail are
                 // written back unchanged.

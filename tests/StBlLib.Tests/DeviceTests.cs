@@ -191,7 +191,7 @@ namespace StBlLib.Tests
         }
 
         [Theory]
-        [InlineData(new byte[] { 0x1F }, 18)] // UNREOGNIZED_DEVICE
+        [InlineData(new byte[] { 0x1F }, 18)] // UNRECOGNIZED_DEVICE
         [InlineData(new byte[] { 0x00, 0x79 }, 0)] // a leading zero is skipped
         public void InitChecksTheReplyByte(byte[] reply, byte result)
         {
