@@ -465,10 +465,10 @@ namespace StBlLib
 
 		            if (EraseEntireNbOfGroup > 0)
 		            {
-			            for (i = 0; i < (int)EraseEntireNbOfGroup;i++ )
+			            for (i = 0; i < EraseEntireNbOfGroup;i++ )
 			            {                
                             RQ.length = 10;
-                            RQ.wbSectors = (UInt32)10;
+                            RQ.wbSectors = 10;
                             for (j = 0; j < 10 * 2; j++)
                                 RQ.data[j] = pSectors[i * 10 * 2 + j];
 
@@ -778,7 +778,7 @@ namespace StBlLib
                         return STBLret;
                     }
 
-                    Array.Copy(readBuffer, 0, pData, (i - 1) * MAX_DATA_SIZE, (int)MAX_DATA_SIZE);
+                    Array.Copy(readBuffer, 0, pData, (i - 1) * MAX_DATA_SIZE, MAX_DATA_SIZE);
 
                     Address = Address + MAX_DATA_SIZE;
 
@@ -1001,7 +1001,7 @@ namespace StBlLib
             {
                 // The opcode goes out followed by its bitwise complement, so the pair always XORs
                 // to 0xFF. For example 0x11 is sent as 0x11 0xEE.
-                Byte_to_send[1] = (byte)(~(uint)pRQ.cmd);
+                Byte_to_send[1] = (byte)~pRQ.cmd;
                 cnt = 2;
             }
 
@@ -1276,7 +1276,7 @@ namespace StBlLib
                     cnt= (byte)(cnt + 2 * pRQ.length);
                 }
 
-                if(cnt != Cur_COM.sendData((uint)cnt,ByteArry_Erase_Ex))
+                if(cnt != Cur_COM.sendData(cnt,ByteArry_Erase_Ex))
                 {
 		            return ERR.SEND_FAIL;
 	            }
