@@ -130,7 +130,7 @@ namespace StBlLib
             //Reading failed
             public const byte READ_FAIL = (COM_ERROR_OFFSET + 5);
 
-            //1.3 System Related Error Codes
+            //System Related Error Codes
             public const byte SYS_MEM_ERROR_OFFSET = (ERROR_OFFSET + 16);
             //Can't initialise connection with the bootloader
             public const byte CANT_INIT_BL = (SYS_MEM_ERROR_OFFSET + 1);
@@ -141,7 +141,7 @@ namespace StBlLib
             //Requested command's execution failed
             public const byte CMD_FAIL = (SYS_MEM_ERROR_OFFSET + 4);
 
-            //1.4 Program Related Error Codes
+            //Program Related Error Codes
             public const byte PROGRAM_ERROR_OFFSET = (ERROR_OFFSET + 32);
             //Input parameters error
             public const byte INPUT_PARAMS_ERROR = (PROGRAM_ERROR_OFFSET + 1);
@@ -641,7 +641,7 @@ namespace StBlLib
                 return ERR.CMD_NOT_ALLOWED;
 
             Progress = 0;
-            byte STBLret=0;
+            byte STBLret=ERR.SUCCESS;
             byte[] writeBuffer = new byte[MAX_DATA_SIZE];
             byte[] emptyBuffer = new byte[MAX_DATA_SIZE];
 
@@ -742,7 +742,7 @@ namespace StBlLib
                 Progress = Progress + DataRemain ;
                 handler(DataRemain);
             }
-            // If every block was skipped and there is no tail, this returns 0, which is SUCCESS.
+            // If every block was skipped and there is no tail, this returns SUCCESS.
             return STBLret;
         }
 
